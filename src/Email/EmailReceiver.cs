@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Galvaza.Shared.Email.Enums;
 using Galvaza.Shared.Email.Models;
 using Galvaza.Shared.Email.Settings;
 
@@ -19,7 +20,7 @@ public static class EmailReceiver
     public static async Task<IReadOnlyList<EmailMessage>> ReceiveAsync(EmailServerSettings settings, ReceiveOptions? options = null, CancellationToken cancellationToken = default)
     {
         options ??= new ReceiveOptions();
-        if (options.Protocol == ReceiveProtocol.Imap)
+        if (options.Protocol == EmailReceiveProtocol.Imap)
         {
             var client = new EmailImapClient(settings.Imap);
             var mailKitMessages = await client.ReceiveMessagesAsync(options, cancellationToken);
@@ -39,7 +40,7 @@ public static class EmailReceiver
     public static async Task<IReadOnlyList<EmailHeaderOverview>> ReceiveHeaderOverviewsAsync(EmailServerSettings settings, ReceiveOptions? options = null, CancellationToken cancellationToken = default)
     {
         options ??= new ReceiveOptions();
-        if (options.Protocol == ReceiveProtocol.Imap)
+        if (options.Protocol == EmailReceiveProtocol.Imap)
         {
             var client = new EmailImapClient(settings.Imap);
             var results = await client.ReceiveHeaderOverviewsAsync(options, cancellationToken);

@@ -377,7 +377,7 @@ public static class EmailHeaderParser
 
         if (score.HasValue && verdict == SpamVerdict.Unknown)
         {
-            verdict = score.Value >= 5.0 ? SpamVerdict.Spam : (score.Value >= 3.0 ? SpamVerdict.Suspect : SpamVerdict.Pass);
+            verdict = score.Value >= 5.0 ? SpamVerdict.Spam : (score.Value >= 3.0 ? SpamVerdict.Suspicious : SpamVerdict.Pass);
         }
 
         return new EmailSpamSummary
