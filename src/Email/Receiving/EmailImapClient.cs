@@ -54,6 +54,10 @@ public sealed class EmailImapClient
         {
             query = query.And(SearchQuery.DeliveredAfter(options.FromDate.Value.DateTime));
         }
+        if (!string.IsNullOrEmpty(options.SearchQuery))
+        {
+            query = query.And(SearchQuery.MessageContains(options.SearchQuery));
+        }
 
         var uids = (await folder.SearchAsync(query, cancellationToken))
             .Take(options.MaxCount)
@@ -65,6 +69,7 @@ public sealed class EmailImapClient
         {
             var message = await folder.GetMessageAsync(uid, cancellationToken);
             var model = EmailMessage.FromMimeMessage(message);
+            if (!options.IncludeAttachments) model = model with { Attachments = [] };
             result.Add(model);
 
             if (options.MarkAsRead)
@@ -90,6 +95,7 @@ public sealed class EmailImapClient
 
         var query = SearchQuery.All;
         if (options.OnlyUnread) query = query.And(SearchQuery.NotSeen);
+        if (!string.IsNullOrEmpty(options.SearchQuery)) query = query.And(SearchQuery.MessageContains(options.SearchQuery));
 
         var uids = (await folder.SearchAsync(query, cancellationToken))
             .Take(options.MaxCount)

@@ -46,6 +46,7 @@ public sealed class EmailPop3Client
         {
             var message = await client.GetMessageAsync(i, cancellationToken);
             var model = EmailMessage.FromMimeMessage(message);
+            if (!options.IncludeAttachments) model = model with { Attachments = [] };
             result.Add(model);
         }
 
