@@ -151,6 +151,10 @@ public static class EmailExtensions
     public static EmailHeaderOverview ParseHeaderOverview(this MailMessage mailMessage)
     {
         var rawHeaders = new StringBuilder();
+        if (mailMessage.From != null) rawHeaders.AppendLine($"From: {mailMessage.From}");
+        if (mailMessage.To.Count > 0) rawHeaders.AppendLine($"To: {mailMessage.To}");
+        if (mailMessage.CC.Count > 0) rawHeaders.AppendLine($"Cc: {mailMessage.CC}");
+        if (!string.IsNullOrEmpty(mailMessage.Subject)) rawHeaders.AppendLine($"Subject: {mailMessage.Subject}");
         foreach (string key in mailMessage.Headers)
         {
             var value = mailMessage.Headers[key];

@@ -247,7 +247,7 @@ public static class EmailHeaderParser
             if (lastSemicolon >= 0 && lastSemicolon < raw.Length - 1)
             {
                 var dateStr = raw.Substring(lastSemicolon + 1).Trim();
-                if (DateTimeOffset.TryParse(dateStr, out var parsedDate))
+                if (MimeKit.Utils.DateUtils.TryParse(dateStr, out var parsedDate))
                 {
                     timestamp = parsedDate;
                 }
@@ -297,6 +297,7 @@ public static class EmailHeaderParser
         var dkimDomain = MatchPattern(dkimSig ?? "", @"d=([^\s;]+)") ?? MatchPattern(authResults ?? "", @"header\.i=@([^\s;]+)");
         var dkimSelector = MatchPattern(dkimSig ?? "", @"s=([^\s;]+)");
         var spfIp = MatchPattern(receivedSpf ?? "", @"client-ip=([^\s;]+)") ?? MatchPattern(authResults ?? "", @"designator=([^\s;]+)");
+        var dmarcPolicy = MatchPattern(authResults, @"dmarc\s*=\s*[a-zA-Z]+\s*\([^)]*\bp=([^\s;)]+)");
 
         return new EmailAuthenticationSummary
         {
@@ -306,6 +307,7 @@ public static class EmailHeaderParser
             SpfStatus = spfStatus,
             SpfIp = spfIp,
             DmarcStatus = dmarcStatus,
+            DmarcPolicy = dmarcPolicy,
             RawAuthenticationResults = authResults
         };
     }
@@ -370,6 +372,8 @@ public static class EmailHeaderParser
             }
         }
 
+        var spamRules = MatchPattern(xSpamStatus, @"tests=((?:[\w-]+,\s*)*[\w-]+)")?.Split(',', StringSplitOptions.TrimEntries) ?? [];
+
         if (verdict == SpamVerdict.Unknown && !string.IsNullOrWhiteSpace(xSpamFlag))
         {
             verdict = xSpamFlag.Equals("YES", StringComparison.OrdinalIgnoreCase) ? SpamVerdict.Spam : SpamVerdict.Pass;
@@ -385,7 +389,8 @@ public static class EmailHeaderParser
             Verdict = verdict,
             Score = score,
             RequiredScore = requiredScore,
-            StatusHeader = xSpamStatus
+            StatusHeader = xSpamStatus,
+            SpamRules = spamRules
         };
     }
 
