@@ -31,8 +31,11 @@ public class MailServerTests : IClassFixture<MailServerTests.FilledMailbox>
 
         public async Task InitializeAsync()
         {
+            // One at a time, so that they are delivered in this order.
             await EmailSender.SendAsync(Message(Settings, "first").WithAttachment("data.bin", [1, 2, 3]).Build(), Settings);
+            await WaitForAsync(Settings, 1);
             await EmailSender.SendAsync(Message(Settings, "second").Build(), Settings);
+            await WaitForAsync(Settings, 2);
             await EmailSender.SendAsync(Message(Settings, "third").Build(), Settings);
             await WaitForAsync(Settings, 3);
         }
