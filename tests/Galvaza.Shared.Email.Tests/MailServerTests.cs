@@ -159,8 +159,9 @@ public class MailServerTests : IClassFixture<MailServerTests.FilledMailbox>
             await archive.AppendAsync(Message(settings, "archived").Build().ToMimeMessage());
         }
 
-        Assert.Contains("INBOX", await new EmailImapClient(settings.Imap).GetFolderNamesAsync());
-        Assert.Contains("Archive", await new EmailImapClient(settings.Imap).GetFolderNamesAsync());
+        IReadOnlyList<string> folders = await new EmailImapClient(settings.Imap).GetFolderNamesAsync();
+        Assert.Contains("INBOX", folders);
+        Assert.Contains("Archive", folders);
         Assert.Equal("archived", Assert.Single(EmailReceiver.Receive(settings, new ReceiveOptions { FolderName = "Archive" })).Subject);
         Assert.Empty(EmailReceiver.Receive(settings));
     }
