@@ -32,7 +32,7 @@ public class HeaderParserTests
         References: <q2@example.org> <q3@example.org>
         X-Priority: 1 (Highest)
         X-Mailer: Galvaza Mail 1.0
-        Date: Thu, 10 Dec 2026 09:59:58 +0000
+        Date: Thu, 10 Dec 2026 09:59:58 +0000 (UTC)
 
         """;
 
@@ -108,6 +108,9 @@ public class HeaderParserTests
     [InlineData("Authentication-Results: mx; spf=softfail smtp.mailfrom=a; dkim=neutral; dmarc=permerror", AuthenticationStatus.Neutral, AuthenticationStatus.SoftFail, AuthenticationStatus.PermError)]
     [InlineData("Authentication-Results: mx; dkim=temperror; spf=none; dmarc=none", AuthenticationStatus.TempError, AuthenticationStatus.None, AuthenticationStatus.None)]
     [InlineData("Received-SPF: fail (example.org: 203.0.113.4 is not permitted)", AuthenticationStatus.None, AuthenticationStatus.Fail, AuthenticationStatus.None)]
+    [InlineData("Authentication-Results: mx.example.com; spf=pass smtp.mailfrom=a@example.org; dkim=none", AuthenticationStatus.None, AuthenticationStatus.Pass, AuthenticationStatus.None)]
+    [InlineData("Authentication-Results: mx.example.com; dkim=pass header.d=example.org", AuthenticationStatus.Pass, AuthenticationStatus.None, AuthenticationStatus.None)]
+    [InlineData("Authentication-Results: mx.example.com; dkim=fail header.d=example.org\nReceived-SPF: pass (example.org: 192.0.2.1 is permitted) client-ip=192.0.2.1;", AuthenticationStatus.Fail, AuthenticationStatus.Pass, AuthenticationStatus.None)]
     public void AuthenticationStatuses(string header, AuthenticationStatus dkim, AuthenticationStatus spf, AuthenticationStatus dmarc)
     {
         EmailAuthenticationSummary auth = EmailHeaderParser.Parse(header).Authentication;

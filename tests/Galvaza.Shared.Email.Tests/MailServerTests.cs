@@ -189,5 +189,7 @@ public class MailServerTests : IClassFixture<MailServerTests.FilledMailbox>
         Assert.Equal(["first", "second", "third"], overviews.Select(o => o.Subject));
         Assert.All(overviews, o => Assert.NotEmpty(o.RoutingHops));
         Assert.Equal(_mailbox.Settings.Account, overviews[0].From.Address);
+        if (protocol == EmailReceiveProtocol.Imap)
+            Assert.Empty(EmailReceiver.ReceiveHeaderOverviews(_mailbox.Settings, new ReceiveOptions { Protocol = protocol, FromDate = DateTimeOffset.Now.AddDays(7) }));
     }
 }

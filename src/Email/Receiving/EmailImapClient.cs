@@ -96,6 +96,7 @@ public sealed class EmailImapClient
         var query = SearchQuery.All;
         if (options.OnlyUnread) query = query.And(SearchQuery.NotSeen);
         if (!string.IsNullOrEmpty(options.SearchQuery)) query = query.And(SearchQuery.MessageContains(options.SearchQuery));
+        if (options.FromDate.HasValue) query = query.And(SearchQuery.DeliveredAfter(options.FromDate.Value.DateTime));
 
         var uids = (await folder.SearchAsync(query, cancellationToken))
             .Take(options.MaxCount)

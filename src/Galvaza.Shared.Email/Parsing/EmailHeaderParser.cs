@@ -61,7 +61,7 @@ public static class EmailHeaderParser
         DateTimeOffset? date = fallbackDate;
         if (!date.HasValue && !string.IsNullOrWhiteSpace(rawDateStr))
         {
-            if (DateTimeOffset.TryParse(rawDateStr, out var parsedDate))
+            if (MimeKit.Utils.DateUtils.TryParse(rawDateStr, out var parsedDate))
             {
                 date = parsedDate;
             }
@@ -319,7 +319,7 @@ public static class EmailHeaderParser
         var match = Regex.Match(headerValue, prefix + @"\s*=\s*([a-zA-Z]+)", RegexOptions.IgnoreCase);
         if (!match.Success)
         {
-            match = Regex.Match(headerValue, @"\b(pass|fail|softfail|neutral|none|temperror|permerror)\b", RegexOptions.IgnoreCase);
+            match = Regex.Match(headerValue, @"^\s*(pass|fail|softfail|neutral|none|temperror|permerror)\b", RegexOptions.IgnoreCase);
         }
 
         if (match.Success)
