@@ -45,21 +45,7 @@ public sealed class EmailImapClient
         var folder = await client.GetFolderAsync(options.FolderName, cancellationToken);
         await folder.OpenAsync(FolderAccess.ReadWrite, cancellationToken);
 
-        var query = SearchQuery.All;
-        if (options.OnlyUnread)
-        {
-            query = query.And(SearchQuery.NotSeen);
-        }
-        if (options.FromDate.HasValue)
-        {
-            query = query.And(SearchQuery.DeliveredAfter(options.FromDate.Value.DateTime));
-        }
-        if (!string.IsNullOrEmpty(options.SearchQuery))
-        {
-            query = query.And(SearchQuery.MessageContains(options.SearchQuery));
-        }
-
-        var uids = (await folder.SearchAsync(query, cancellationToken))
+        var uids = (await folder.SearchAsync(BuildSearchQuery(options), cancellationToken))
             .Take(options.MaxCount)
             .ToList();
 
@@ -93,12 +79,7 @@ public sealed class EmailImapClient
         var folder = await client.GetFolderAsync(options.FolderName, cancellationToken);
         await folder.OpenAsync(FolderAccess.ReadOnly, cancellationToken);
 
-        var query = SearchQuery.All;
-        if (options.OnlyUnread) query = query.And(SearchQuery.NotSeen);
-        if (!string.IsNullOrEmpty(options.SearchQuery)) query = query.And(SearchQuery.MessageContains(options.SearchQuery));
-        if (options.FromDate.HasValue) query = query.And(SearchQuery.DeliveredAfter(options.FromDate.Value.DateTime));
-
-        var uids = (await folder.SearchAsync(query, cancellationToken))
+        var uids = (await folder.SearchAsync(BuildSearchQuery(options), cancellationToken))
             .Take(options.MaxCount)
             .ToList();
 
@@ -113,6 +94,24 @@ public sealed class EmailImapClient
 
         await client.DisconnectAsync(true, cancellationToken);
         return result;
+    }
+
+    private static SearchQuery BuildSearchQuery(ReceiveOptions options)
+    {
+        var query = SearchQuery.All;
+        if (options.OnlyUnread)
+        {
+            query = query.And(SearchQuery.NotSeen);
+        }
+        if (options.FromDate.HasValue)
+        {
+            query = query.And(SearchQuery.DeliveredAfter(options.FromDate.Value.DateTime));
+        }
+        if (!string.IsNullOrEmpty(options.SearchQuery))
+        {
+            query = query.And(SearchQuery.MessageContains(options.SearchQuery));
+        }
+        return query;
     }
 
     private async Task ConnectAndAuthenticateAsync(ImapClient client, CancellationToken cancellationToken)
