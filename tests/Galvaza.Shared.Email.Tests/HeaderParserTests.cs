@@ -29,7 +29,8 @@ public class HeaderParserTests
         Subject: Quarterly report
         Message-ID: <q4@example.org>
         In-Reply-To: <q3@example.org>
-        References: <q2@example.org> <q3@example.org>
+        References: <q1@example.org> <q2@example.org>
+        	<q3@example.org>
         X-Priority: 1 (Highest)
         X-Mailer: Galvaza Mail 1.0
         Date: Thu, 10 Dec 2026 09:59:58 +0000 (UTC)
@@ -47,7 +48,7 @@ public class HeaderParserTests
         Assert.Equal(["Bob <bob@example.test>", "carol@example.test"], overview.To.Select(a => a.ToString()));
         Assert.Equal("dave@example.test", Assert.Single(overview.Cc).Address);
         Assert.Equal("<q3@example.org>", overview.InReplyTo);
-        Assert.Equal(["<q2@example.org>", "<q3@example.org>"], overview.References);
+        Assert.Equal(["<q1@example.org>", "<q2@example.org>", "<q3@example.org>"], overview.References);
         Assert.Equal((EmailPriority.High, "Galvaza Mail 1.0"), (overview.Priority, overview.XMailer));
         Assert.Equal(["laptop.example.org", "mx.example.test"], overview.RoutingHops.Select(h => h.FromHost));
         Assert.Equal([null, TimeSpan.FromSeconds(5)], overview.RoutingHops.Select(h => h.TransitDelay));

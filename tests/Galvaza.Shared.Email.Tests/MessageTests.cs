@@ -64,7 +64,7 @@ public class MessageTests
     public void StringsBecomeAddresses()
     {
         Assert.Equal("Alice <alice@example.test>", "Alice <alice@example.test>".ToMailAddress().ToString().Replace("\"", ""));
-        Assert.Equal("unknown@example.com", "not an address".ToMailAddress().Address);
+        Assert.Throws<FormatException>(() => "not an address".ToMailAddress());
 
         EmailAddressInfo alice = "Alice <alice@example.test>".ToEmailAddressInfo();
         Assert.Equal(new EmailAddressInfo("alice@example.test", "Alice"), alice);

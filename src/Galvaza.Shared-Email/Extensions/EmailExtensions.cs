@@ -66,14 +66,7 @@ public static class EmailExtensions
     /// <returns>A MailAddress object.</returns>
     public static MailAddress ToMailAddress(this string email)
     {
-        try
-        {
-            return new MailAddress(email);
-        }
-        catch
-        {
-            return new MailAddress("unknown@example.com");
-        }
+        return new MailAddress(email);
     }
 
     /// <summary>

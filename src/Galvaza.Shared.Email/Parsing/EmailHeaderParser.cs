@@ -86,7 +86,7 @@ public static class EmailHeaderParser
         var inReplyTo = GetHeaderValue(headerDict, "In-Reply-To");
         var referencesRaw = GetHeaderValue(headerDict, "References");
         var references = !string.IsNullOrWhiteSpace(referencesRaw)
-            ? referencesRaw.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()
+            ? referencesRaw.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()
             : new List<string>();
 
         // Priority & Clients
