@@ -93,7 +93,7 @@ public sealed class EmailPop3Client
 
         if (!string.IsNullOrWhiteSpace(_settings.AccessToken))
         {
-            var oauth = new MailKit.Security.SaslMechanismOAuth2(_settings.Account, _settings.AccessToken);
+            var oauth = new SaslMechanismOAuth2(_settings.Account, _settings.AccessToken);
             await client.AuthenticateAsync(oauth, cancellationToken);
         }
         else if (!string.IsNullOrWhiteSpace(_settings.Account) && !string.IsNullOrWhiteSpace(_settings.Password))

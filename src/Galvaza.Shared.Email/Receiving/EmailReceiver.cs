@@ -23,14 +23,12 @@ public static class EmailReceiver
         if (options.Protocol == EmailReceiveProtocol.Imap)
         {
             var client = new EmailImapClient(settings.Imap);
-            var mailKitMessages = await client.ReceiveMessagesAsync(options, cancellationToken);
-            return mailKitMessages;
+            return await client.ReceiveMessagesAsync(options, cancellationToken);
         }
         else
         {
             var client = new EmailPop3Client(settings.Pop3);
-            var mailKitMessages = await client.ReceiveMessagesAsync(options, cancellationToken);
-            return mailKitMessages;
+            return await client.ReceiveMessagesAsync(options, cancellationToken);
         }
     }
 
@@ -43,14 +41,12 @@ public static class EmailReceiver
         if (options.Protocol == EmailReceiveProtocol.Imap)
         {
             var client = new EmailImapClient(settings.Imap);
-            var results = await client.ReceiveHeaderOverviewsAsync(options, cancellationToken);
-            return results;
+            return await client.ReceiveHeaderOverviewsAsync(options, cancellationToken);
         }
         else
         {
             var client = new EmailPop3Client(settings.Pop3);
-            var results = await client.ReceiveHeaderOverviewsAsync(options, cancellationToken);
-            return results;
+            return await client.ReceiveHeaderOverviewsAsync(options, cancellationToken);
         }
     }
 
